@@ -34,6 +34,7 @@ namespace OP_ImportFakturXLS {
 			// 
 			// richTextBox1
 			// 
+			this.richTextBox1.ContextMenuStrip = this.contextMenuStrip1;
 			this.richTextBox1.Dock = System.Windows.Forms.DockStyle.Fill;
 			this.richTextBox1.Location = new System.Drawing.Point(0, 0);
 			this.richTextBox1.Name = "richTextBox1";
@@ -55,6 +56,7 @@ namespace OP_ImportFakturXLS {
 			this.zapiszToolStripMenuItem.ShortcutKeys = System.Windows.Forms.Keys.S | System.Windows.Forms.Keys.Control;
 			this.zapiszToolStripMenuItem.Size = new System.Drawing.Size(147, 22);
 			this.zapiszToolStripMenuItem.Text = "Zapisz";
+			this.zapiszToolStripMenuItem.Click += new System.EventHandler(this.ZapiszLogToolStripMenuItemClick);
 			// 
 			// FormLog
 			// 

@@ -41,9 +41,9 @@ namespace OP_ImportFakturXLS
 
 			richTextBox1.SelectionFont = font;
 			richTextBox1.SelectionColor = color;
-			// U+2028 (line separator) ends each entry; a later log call relies on it to start on a
-			// new line.
-			richTextBox1.AppendText(txt + "\u2028");
+			// A newline ends each entry; a later log call relies on it to start on a new line. (Mono's
+			// RichTextBox does not break at U+2028 and re-lays out the one growing line on every call.)
+			richTextBox1.AppendText(txt + "\n");
 			// Reset to black so text typed or appended later does not inherit this entry's colour.
 			richTextBox1.SelectionColor = Color.Black;
 
@@ -89,7 +89,7 @@ namespace OP_ImportFakturXLS
 
 			richTextBox1.SelectionFont = fontLog;
 			richTextBox1.SelectionColor = color;
-			richTextBox1.AppendText(txt + "\u2028");
+			richTextBox1.AppendText(txt + "\n");
 			richTextBox1.SelectionColor = Color.Black;
 
 			this.Refresh();
@@ -107,7 +107,7 @@ namespace OP_ImportFakturXLS
 
 			richTextBox1.SelectionFont = fontLog;
 			richTextBox1.SelectionColor = Color.Black;
-			richTextBox1.AppendText(txt + "\u2028");
+			richTextBox1.AppendText(txt + "\n");
 
 			this.Refresh();
 		}

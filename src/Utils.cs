@@ -964,7 +964,7 @@ namespace OP_ImportFakturXLS
         { //Funkcja tworzenia obiektu BaseTools (sesji)
           // https://www.optimaerp.pl/static/pomoc67/Help/optima/apidoc/cdnbase.basetools.html
 
-            BT = Activator.CreateInstance(Type.GetTypeFromProgID("CDNBase.BaseTools")); // tworzenie sesji
+            BT = new CDNBase.BaseTools(); // tworzenie sesji
             ConnectionString = getSqlConfig();
             cnn = new SqlConnection(ConnectionString);
             cnn.Open();
