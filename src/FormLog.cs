@@ -123,13 +123,16 @@ namespace OP_ImportFakturXLS
 			string result = string.Empty;
 			try
 			{
-				ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-				foreach (ManagementObject os in searcher.Get())
+				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+				using (ManagementObjectCollection results = searcher.Get())
 				{
-					// Only the first result is used; a null Caption throws and falls back to
-					// OSVersion.
-					result = os["Caption"].ToString();
-					break;
+					foreach (ManagementObject os in results)
+					{
+						// Only the first result is used; a null Caption throws and falls back to
+						// OSVersion.
+						result = os["Caption"].ToString();
+						break;
+					}
 				}
 
 				result += Environment.Is64BitOperatingSystem ? " / 64 bit." : " / 32 bit.";
@@ -149,10 +152,12 @@ namespace OP_ImportFakturXLS
 
 		public void savelog()
 		{
-			SaveFileDialog sf = new SaveFileDialog() { Filter = "*.rtf|*.rtf" };
-			if (sf.ShowDialog().Equals(DialogResult.OK))
+			using (SaveFileDialog sf = new SaveFileDialog() { Filter = "*.rtf|*.rtf" })
 			{
-				richTextBox1.SaveFile(sf.FileName);
+				if (sf.ShowDialog().Equals(DialogResult.OK))
+				{
+					richTextBox1.SaveFile(sf.FileName);
+				}
 			}
 		}
 
@@ -165,9 +170,7 @@ namespace OP_ImportFakturXLS
 		{
 			log(Color.SlateGray, new Font("Arial Narrow", 6), "START: {0}", Application.ExecutablePath);
 			log(Color.SlateGray, "system: {0}; nazwa komputera: {1}; użytkownik: {2}", GetOSFriendlyName().Trim(), Environment.MachineName, Environment.UserName);
-			// Concatenated rather than passed as an argument, so braces in CDN_Filtr reach
-			// string.Format as format items.
-			log(Color.Gray, "CDN_Filtr: " + utils.CDN_Filtr);
+			log(Color.Gray, "CDN_Filtr: {0}", utils.CDN_Filtr);
 			log("");
 		}
 	}

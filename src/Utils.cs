@@ -217,7 +217,7 @@ namespace OP_ImportFakturXLS
             if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 xlsxPath = openFileDialog.FileName;
-                log("Imported file: " + xlsxPath);
+                log("Imported file: {0}", xlsxPath);
                 ReadExcelAndLog();
             }
             else
@@ -287,7 +287,7 @@ namespace OP_ImportFakturXLS
                         logErr("Brak pozycji dla Wyjatki");
                     }
 
-                    log("Excel data processing...");
+                    log(Color.Black, "Excel data processing...");
 
                     int rowCount = 1;
                     log(Color.Blue, "Czytanie arkusza Analiza sprzedazy (LORRENIA)");
@@ -763,9 +763,9 @@ namespace OP_ImportFakturXLS
 
                     log(Color.Gray, "Zapis faktury...");
 
-                    // Saving the session commits the invoice. Items that failed earlier in
-                    // DodajSumePozycjiDoFaktury are already missing, because that method swallows
-                    // its own errors.
+                    // Saving the session commits the invoice. An item that fails in
+                    // DodajSumePozycjiDoFaktury rethrows to the catch below, so the invoice is not
+                    // saved without it.
                     sess.Save();
 
                     log(Color.Green, "Dodano fakturę i pozycje dla kontrahenta " + kontrahentKey + ": " + faktura.NumerPelny);
@@ -796,6 +796,7 @@ namespace OP_ImportFakturXLS
             catch (Exception ex)
             {
                 logErr($"Nie dodano faktury i pozycji: {Faktura}: {ex.Message}");
+                throw;
             }
         }
 
@@ -815,7 +816,7 @@ namespace OP_ImportFakturXLS
 
             if (!string.IsNullOrEmpty(kodUslugi))
             {
-                log("Kod Usługa: " + kodUslugi);
+                log("Kod Usługa: {0}", kodUslugi);
 
                 pozycjaFaktury.TowarKod = kodUslugi;
 
@@ -832,10 +833,10 @@ namespace OP_ImportFakturXLS
                         double stawkaM = Convert.ToDouble(row["Stawka (pln)"]);
                         if (!double.IsNaN(stawkaM) && !double.IsNaN(szerokoscSerwisu))
                         {
-                            log("pozycja ilość: " + szerokoscSerwisu.ToString());
+                            log("pozycja ilość: {0}", szerokoscSerwisu);
 
                             pozycjaFaktury.Ilosc = szerokoscSerwisu;
-                            log("pozycja stawka: " + stawkaM.ToString());
+                            log("pozycja stawka: {0}", stawkaM);
 
                             pozycjaFaktury.Cena0 = (decimal)stawkaM;
                         }
@@ -852,10 +853,10 @@ namespace OP_ImportFakturXLS
                         double stawkaG = Convert.ToDouble(row["Stawka (pln)"]);
                         if (!double.IsNaN(czasG) && !double.IsNaN(stawkaG))
                         {
-                            log("pozycja ilość (czas): " + czasG.ToString());
+                            log("pozycja ilość (czas): {0}", czasG);
 
                             pozycjaFaktury.Ilosc = czasG;
-                            log("pozycja stawka: " + stawkaG.ToString());
+                            log("pozycja stawka: {0}", stawkaG);
 
                             pozycjaFaktury.Cena0 = (decimal)stawkaG;
                         }
@@ -874,10 +875,10 @@ namespace OP_ImportFakturXLS
 
                         if (!double.IsNaN(sztukiS))
                         {
-                            log("pozycja ilość: " + sztukiS.ToString());
+                            log("pozycja ilość: {0}", sztukiS);
 
                             pozycjaFaktury.Ilosc = sztukiS;
-                            log("pozycja stawka: " + stawkaSU.ToString());
+                            log("pozycja stawka: {0}", stawkaSU);
 
                             pozycjaFaktury.Cena0 = (decimal)stawkaSU;
                         }
@@ -966,6 +967,7 @@ namespace OP_ImportFakturXLS
 
             BT = new CDNBase.BaseTools(); // tworzenie sesji
             ConnectionString = getSqlConfig();
+            cnn?.Close(); // połączenie z wcześniejszego wywołania (np. test_api po konstruktorze)
             cnn = new SqlConnection(ConnectionString);
             cnn.Open();
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -55,10 +57,47 @@ namespace OP_ImportFakturXLS.Tests
             return new Utils();
         }
 
+        public static FormLog LogForm(Utils utils)
+        {
+            return (FormLog)typeof(Utils).GetField("f", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(utils);
+        }
+
+        public static RichTextBox LogBox(FormLog form)
+        {
+            return (RichTextBox)typeof(FormLog).GetField("richTextBox1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
         public static string LogText(Utils utils)
         {
-            var form = typeof(Utils).GetField("f", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(utils);
-            return ((RichTextBox)typeof(FormLog).GetField("richTextBox1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
+            return LogBox(LogForm(utils)).Text;
+        }
+
+        /// <summary>
+        /// Runs action while a timer cancels each dialog it opens (under Mono a dialog is a form of
+        /// its own), then closes the shown log window; returns the cancelled dialogs' titles.
+        /// </summary>
+        public static List<string> CancelDialogs(FormLog log, Action action)
+        {
+            var titles = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    var dialogs = Application.OpenForms.Cast<Form>().Where(form => form != log).ToList();
+                    foreach (var dialog in dialogs)
+                    {
+                        titles.Add(dialog.Text);
+                        dialog.Close();
+                    }
+                    if (dialogs.Count == 0 && titles.Count > 0 && log.Visible)
+                    {
+                        log.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return titles;
         }
     }
 

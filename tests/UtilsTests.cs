@@ -48,6 +48,21 @@ namespace OP_ImportFakturXLS.Tests
             }
             Assert.Contains("Brak poprawnego connection stringa w pliku XML.", output.ToString());
         }
+
+        [Fact]
+        public void Start_ShowsLogWithFilterThenFileDialog_NoFileSelected()
+        {
+            var utils = StandIns.NewUtils();
+            utils.CDN_Filtr = "TrN_DataDok >= {d '2026-11-01'}";
+
+            var dialogs = StandIns.CancelDialogs(StandIns.LogForm(utils), () => utils.start());
+
+            string log = StandIns.LogText(utils);
+            Assert.Equal(new[] { "Wybierz plik z cennikiem kontroahenta do importu:" }, dialogs);
+            Assert.Contains("START: ", log);
+            Assert.Contains("CDN_Filtr: TrN_DataDok >= {d '2026-11-01'}", log);
+            Assert.Contains("No file selected.", log);
+        }
     }
 
     /// <summary>Runs the import of the sample workbook once, as the file dialog would.</summary>
@@ -160,6 +175,15 @@ namespace OP_ImportFakturXLS.Tests
             // Each entry ends its own line.
             Assert.Matches(@"pierwszy wpis\s*\\par", rtf);
             Assert.Contains("drugi wpis 2", rtf);
+        }
+
+        [Fact]
+        public void SaveLog_ContextMenuZapiszOpensSaveDialog()
+        {
+            var form = new FormLog();
+            var zapisz = StandIns.LogBox(form).ContextMenuStrip.Items["zapiszToolStripMenuItem"];
+
+            Assert.Single(StandIns.CancelDialogs(form, () => zapisz.PerformClick()));
         }
     }
 
