@@ -48,7 +48,7 @@ namespace OP_ImportFakturXLS
         private List<(string Umowa, string Lokalizacja, string TypWyjatku)> Wyjatek1 = new List<(string, string, string)>();
         private List<(string Umowa, string Lokalizacja, string TypWyjatku)> Wyjatek2Suma = new List<(string, string, string)>();
         private List<(string Umowa, string Lokalizacja, string TypWyjatku)> Wyjatek3Mix = new List<(string, string, string)>();
-        private List<(string nrUmowy, string nrLokalizacji, string TypWyjatku)> umowyWyjatek3 = new List<(string, string, string)>();
+        private List<(string nrUmowy, string nrLokalizacji, string TypWyjatku)> umowyWyjatki = new List<(string, string, string)>();
 
         private Dictionary<string, List<DataRow>> kontrahentRows1 = new Dictionary<string, List<DataRow>>();
         private Dictionary<string, List<DataRow>> kontrahentRows2Suma = new Dictionary<string, List<DataRow>>();
@@ -269,16 +269,16 @@ namespace OP_ImportFakturXLS
                         dataTable2.Columns.Contains("TYP WYJATKU"))
                     {
                         log(Color.Green, "Dodawanie wyjatkow ...");
-                        int i_65 = 0;
+                        int nrWyjatku = 0;
                         foreach (DataRow row2 in dataTable2.Rows)
                         {
-                            i_65++;
+                            nrWyjatku++;
                             string nrUmowy = row2["NUMER UMOWY"].ToString();
                             string nrLokalizacji = row2["NUMER LOKALIZACJI"].ToString();
                             string typWyjatku = row2["TYP WYJATKU"].ToString();
-                            umowyWyjatek3.Add((nrUmowy, nrLokalizacji, typWyjatku));
+                            umowyWyjatki.Add((nrUmowy, nrLokalizacji, typWyjatku));
 
-                            log(Color.Green, i_65.ToString() + " - Dodano wyjątek umowa : " + nrUmowy + ", lokalizacja: " + nrLokalizacji + ", Typ wyjatku: " + typWyjatku);
+                            log(Color.Green, nrWyjatku.ToString() + " - Dodano wyjątek umowa : " + nrUmowy + ", lokalizacja: " + nrLokalizacji + ", Typ wyjatku: " + typWyjatku);
 
                         }
                     }
@@ -343,18 +343,18 @@ namespace OP_ImportFakturXLS
                                 {
                                     log(Color.Orange, "umowa: " + nrUmowy + ", Lokalizacja: " + nrLokalizacji);
 
-                                    // umowyWyjatek3 is created when the field is initialised, so
+                                    // umowyWyjatki is created when the field is initialised, so
                                     // this check is always true here. When the "Wyjatki" sheet is
                                     // empty, every eligible row falls through to the no-exception
                                     // branch.
-                                    if (umowyWyjatek3 != null)
+                                    if (umowyWyjatki != null)
                                     {
                                         bool znalezionoWyjatek = false;
                                         // A duplicate entry for the same contract and location
                                         // with a different type is never reached, because of the
                                         // break. The earlier entry in the "Wyjatki" sheet decides
                                         // the grouping.
-                                        foreach ((string Umowa, string Lokalizacja, string TypWyjatku) in umowyWyjatek3)
+                                        foreach ((string Umowa, string Lokalizacja, string TypWyjatku) in umowyWyjatki)
                                         {
                                             if (Umowa == nrUmowy && Lokalizacja == nrLokalizacji && TypWyjatku == "1")
                                             {
@@ -550,7 +550,7 @@ namespace OP_ImportFakturXLS
 
                 // When "Płatnik akronim" is empty, the lookup below uses an empty code, but that
                 // result is only used when the payer is non-empty.
-                string knhtRow7 = rows[0]["Płatnik akronim"].ToString();
+                string platnikAkronim = rows[0]["Płatnik akronim"].ToString();
 
                 // Tworzenie obiektu faktury
                 Log("Tworzenie obiektu faktury");
@@ -560,7 +560,7 @@ namespace OP_ImportFakturXLS
                 // The acronym is embedded in the filter with single quotes doubled, so an
                 // apostrophe in the code does not break the filter string.
                 var odbiorca = (CDNHeal.IKontrahent)kontrahenci["knt_idsisc='" + kontrahentKey.Replace("'", "''") + "'"];
-                var podmiot = (CDNHeal.IKontrahent)kontrahenci["knt_idsisc='" + knhtRow7.Replace("'", "''") + "'"];
+                var podmiot = (CDNHeal.IKontrahent)kontrahenci["knt_idsisc='" + platnikAkronim.Replace("'", "''") + "'"];
 
                 // Rodzaj 302000 and TypDokumentu 302 are a pair: the type is the kind divided by
                 // 1000, as in test_api. Bufor = 1 saves the document as a draft in the buffer.
@@ -599,7 +599,7 @@ namespace OP_ImportFakturXLS
                     faktura.DataSprzedazy = ostatniDzienKalendarzowy;
                     faktura.DataDok = faktura.DataSprzedazy;
 
-                    if (!string.IsNullOrEmpty(knhtRow7))
+                    if (!string.IsNullOrEmpty(platnikAkronim))
                     {
                         faktura.Podmiot = podmiot;
                         faktura.Odbiorca = odbiorca;
@@ -614,17 +614,17 @@ namespace OP_ImportFakturXLS
                     faktura.Termin = faktura.DataDok.AddDays(terminPlatnosci);
                     faktura.Uwagi = rows[0]["FV Opis"].ToString();
 
-                    string contoMaFv = rows[0]["FV Konto"].ToString();
+                    string kontoFv = rows[0]["FV Konto"].ToString();
 
                     // The category is looked up first by the WN segment, then by the MA segment. A
                     // match on MA overwrites a match on WN. A failed lookup only logs and leaves
                     // the earlier value.
-                    if (!string.IsNullOrEmpty(contoMaFv) && contoMaFv != "?")
+                    if (!string.IsNullOrEmpty(kontoFv) && kontoFv != "?")
                     {
                         var kategorie = (CDNBase.ICollection)sess.CreateObject("CDN.Kategorie", null);
                         try
                         {
-                            var kategoria = (CDNHeal.Kategoria)kategorie["Kat_KontoSegmentWN = '" + contoMaFv.Replace("'", "''") + "'"];
+                            var kategoria = (CDNHeal.Kategoria)kategorie["Kat_KontoSegmentWN = '" + kontoFv.Replace("'", "''") + "'"];
                             if (kategoria != null)
                             {
                                 faktura.Kategoria = kategoria;
@@ -632,12 +632,12 @@ namespace OP_ImportFakturXLS
                         }
                         catch (Exception ex)
                         {
-                            Log("Błąd Dodawanie kategorii WM " + contoMaFv + ": " + ex.Message);
-                            logErr("Błąd dodawanie kategorii " + contoMaFv + ": " + ex.Message);
+                            Log("Błąd Dodawanie kategorii WM " + kontoFv + ": " + ex.Message);
+                            logErr("Błąd dodawanie kategorii " + kontoFv + ": " + ex.Message);
                         }
                         try
                         {
-                            var kategoria = (CDNHeal.Kategoria)kategorie["Kat_KontoSegmentMA = '" + contoMaFv.Replace("'", "''") + "'"];
+                            var kategoria = (CDNHeal.Kategoria)kategorie["Kat_KontoSegmentMA = '" + kontoFv.Replace("'", "''") + "'"];
                             if (kategoria != null)
                             {
                                 faktura.Kategoria = kategoria;
@@ -645,8 +645,8 @@ namespace OP_ImportFakturXLS
                         }
                         catch (Exception ex)
                         {
-                            Log("Błąd Dodawanie kategorii MA" + contoMaFv + ": " + ex.Message);
-                            logErr("Błąd dodawanie kategorii " + contoMaFv + ": " + ex.Message);
+                            Log("Błąd Dodawanie kategorii MA" + kontoFv + ": " + ex.Message);
+                            logErr("Błąd dodawanie kategorii " + kontoFv + ": " + ex.Message);
                         }
                     }
     
@@ -829,13 +829,13 @@ namespace OP_ImportFakturXLS
                         // Dla ostatniej litery M używamy kolumn Ilość i Stawka
                         Log("M");
 
-                        double szerokoscSerwisu = Convert.ToDouble(row["Ilość"]);
+                        double iloscM = Convert.ToDouble(row["Ilość"]);
                         double stawkaM = Convert.ToDouble(row["Stawka (pln)"]);
-                        if (!double.IsNaN(stawkaM) && !double.IsNaN(szerokoscSerwisu))
+                        if (!double.IsNaN(stawkaM) && !double.IsNaN(iloscM))
                         {
-                            log("pozycja ilość: {0}", szerokoscSerwisu);
+                            log("pozycja ilość: {0}", iloscM);
 
-                            pozycjaFaktury.Ilosc = szerokoscSerwisu;
+                            pozycjaFaktury.Ilosc = iloscM;
                             log("pozycja stawka: {0}", stawkaM);
 
                             pozycjaFaktury.Cena0 = (decimal)stawkaM;
