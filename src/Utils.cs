@@ -298,7 +298,6 @@ namespace OP_ImportFakturXLS
                         // matches the Excel row number under the HDR=YES header. The first data
                         // row is logged as 2. The final "ilosc wierszy" is data rows plus one.
                         rowCount++;
-                        string rowValues = string.Join(", ", row.ItemArray);
                         log(Color.Gray, $" Wiersz - {rowCount}");
                         // The indexer throws when the column is missing rather than returning
                         // null. A sheet without "Auto-FAKT" aborts the whole import in the outer
@@ -1103,9 +1102,7 @@ namespace OP_ImportFakturXLS
             cmd.Connection = cnn;
             cmd.CommandText = sql;
             // The cast to int throws when the query returns no row (null) or a non-int value.
-            var result = (int)cmd.ExecuteScalar();
-
-            return result;
+            return (int)cmd.ExecuteScalar();
         }
 
         private static string bindSqlArgs(SqlCommand cmd, string sql, object[] args)
@@ -1144,7 +1141,7 @@ namespace OP_ImportFakturXLS
 
         #endregion
 
-        #region while logowanie i komunikaty
+        #region logowanie i komunikaty
 
         /// <summary>
         /// Static overload writes only to the console. It is used from static members that have no
